@@ -17,6 +17,7 @@ public class Facility
     public GameObject closedDoor, openDoor;
     public NightTerrorAI enemy;
     public bool escape;
+    const float frameTime = 0.02f;
 
     // A corridor of AI nodes from x 0 to 100, its entrance at x -10; between the hiding spot and the far end stand a
     // closed door and an open, unlocked one. The local player (client 0) waits beyond it, another player is elsewhere.
@@ -113,19 +114,19 @@ public class Facility
             player.isInsideFactory = false;
             player.transform.position = outside;
         }
-        Engine.Step(0.02f);
+        Engine.Step(frameTime);
     }
 
     // Moves the local player toward a place, facing it; true once there.
     bool Walk(Vector3 place, float speed)
     {
         Vector3 way = place - player.transform.position;
-        if (way.magnitude <= speed * Time.deltaTime)
+        if (way.magnitude <= speed * frameTime)
         {
             return true;
         }
         player.transform.rotation = Quaternion.LookRotation(way);
-        player.transform.position += way.normalized * speed * 0.02f;
+        player.transform.position += way.normalized * speed * frameTime;
         return false;
     }
 

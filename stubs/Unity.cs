@@ -234,7 +234,8 @@ namespace UnityEngine
 
         public static float Angle(Vector3 from, Vector3 to)
         {
-            float dot = from.normalized.x * to.normalized.x + from.normalized.y * to.normalized.y + from.normalized.z * to.normalized.z;
+            Vector3 a = from.normalized, b = to.normalized;
+            float dot = a.x * b.x + a.y * b.y + a.z * b.z;
             return (float)(Math.Acos(Math.Max(-1f, Math.Min(1f, dot))) * 180 / Math.PI);
         }
 
