@@ -104,16 +104,16 @@ namespace BepInEx.Configuration
 
         private Dictionary<string, string> Section(string name) => sections.TryGetValue(name, out var section) ? section : sections[name] = new Dictionary<string, string>();
 
-        // A value already in the file wins over the default; the file is written with every entry.
+        // A value already in the file wins over the default; a new entry writes the file with every entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue)
         {
             var values = Section(section);
             if (!values.ContainsKey(key))
             {
                 values[key] = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+                File.WriteAllLines(ConfigFilePath, sections.SelectMany(s => s.Value.Select(v => $"{v.Key} = {v.Value}").Prepend($"[{s.Key}]").Append("")));
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllLines(ConfigFilePath, sections.SelectMany(s => s.Value.Select(v => $"{v.Key} = {v.Value}").Prepend($"[{s.Key}]").Append("")));
             return new ConfigEntry<T>(values, key);
         }
     }
