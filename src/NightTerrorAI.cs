@@ -138,6 +138,7 @@ namespace NightTerror
             base.Update();
 
             #region timers
+            chompCooldown += Time.deltaTime;
             if (base.IsOwner)
             {
                if(breakDoorTimer > 0)
@@ -145,7 +146,6 @@ namespace NightTerror
                     breakDoorTimer -= Time.deltaTime;
 
                }
-                chompCooldown += Time.deltaTime;
 
                 if (targetPlayer != null && !targetPlayer.isInsideFactory && currentBehaviourStateIndex == 3 && !targetHasFled)
                 {
@@ -616,6 +616,10 @@ namespace NightTerror
                 targetPlayer = StartOfRound.Instance.allPlayerScripts[targetPlayerId];
                 previousTarget = targetPlayer;
                 SetMovingTowardsTargetPlayer(targetPlayer);
+                if (GameNetworkManager.Instance.localPlayerController == targetPlayer)
+                {
+                    HUDManager.Instance.UIAudio.PlayOneShot(chaseWindChimes[enemyRandom.Next(0, chaseWindChimes.Length)], 0.4f);
+                }
 
 
                   
@@ -854,12 +858,6 @@ namespace NightTerror
 
 
                 }
-            }
-
-            PlayerControllerB localPlayer = GameNetworkManager.Instance.localPlayerController;
-            if (localPlayer == targetPlayer)
-            {
-                HUDManager.Instance.UIAudio.PlayOneShot(chaseWindChimes[enemyRandom.Next(0, chaseWindChimes.Length)], 0.4f);
             }
 
 
