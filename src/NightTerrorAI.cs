@@ -147,7 +147,7 @@ namespace NightTerror
 
                }
 
-                if (targetPlayer != null && !targetPlayer.isInsideFactory && currentBehaviourStateIndex == 3 && !targetHasFled)
+                if (targetPlayer != null && !targetPlayer.isInsideFactory && currentBehaviourStateIndex == (int)State.Hunt && !targetHasFled)
                 {
                     if (base.IsOwner)
                     {
@@ -160,7 +160,7 @@ namespace NightTerror
                     }
                 }
 
-                if (currentBehaviourStateIndex == 3 && targetPlayer != null && !targetPlayer.isPlayerControlled && !targetHasFled && base.IsOwner)
+                if (currentBehaviourStateIndex == (int)State.Hunt && targetPlayer != null && !targetPlayer.isPlayerControlled && !targetHasFled && base.IsOwner)
                 {
                     manifestTimer += Time.deltaTime;
                     if (manifestTimer > 4)
@@ -174,7 +174,7 @@ namespace NightTerror
      
             }
             #endregion
-            if(currentBehaviourStateIndex != 1 && currentBehaviourStateIndex != 3)
+            if(currentBehaviourStateIndex != (int)State.Search && currentBehaviourStateIndex != (int)State.Hunt)
             {
                 yapCooldown += Time.deltaTime;
 
@@ -189,7 +189,7 @@ namespace NightTerror
                     {
                         //play roaming sfx
                         Plugin.Logger.LogDebug("Playing random roam/hunt SFX");
-                        if (currentBehaviourStateIndex == 0)
+                        if (currentBehaviourStateIndex == (int)State.Roam)
                         {
                             creatureSFX.Stop();
                             creatureSFX.PlayOneShot(roamingYapping[enemyRandom.Next(0, roamingYapping.Length)]);
@@ -197,7 +197,7 @@ namespace NightTerror
                         }
 
 
-                        else if (currentBehaviourStateIndex == 2)
+                        else if (currentBehaviourStateIndex == (int)State.Manifest)
                         {
                             creatureSFX.Stop();
                             creatureSFX.PlayOneShot(huntingTaunts[enemyRandom.Next(0, huntingTaunts.Length)]);
@@ -213,14 +213,12 @@ namespace NightTerror
             }
 
 
-            bool condition = currentBehaviourStateIndex == 3;   
-
-            dollContainer.SetActive(!condition);
+            dollContainer.SetActive(currentBehaviourStateIndex != (int)State.Hunt);
 
 
             if(GameNetworkManager.Instance.localPlayerController != null && !GameNetworkManager.Instance.localPlayerController.isPlayerDead)
             {
-                if (currentBehaviourStateIndex == 3)
+                if (currentBehaviourStateIndex == (int)State.Hunt)
                 {
                     if (GameNetworkManager.Instance.localPlayerController.HasLineOfSightToPosition(this.transform.position, 50, 25, 10, -1))
                     {
