@@ -460,9 +460,9 @@ namespace NightTerror
 
                                 breakDoorTimer = 1;
                                 Vector3 forward = doorObj.transform.position - this.transform.position;
-                                Vector3 boop = forward.normalized * 20;
+                                Vector3 force = forward.normalized * 20;
 
-                                BreakDoorServerRpc(doorObj, boop);
+                                BreakDoorServerRpc(doorObj, force);
                               
                                 break;
                             }
@@ -530,11 +530,10 @@ namespace NightTerror
             if (netObjRef.TryGet(out var networkObject))
             {
 
-                GameObject thisDoorObj;
-                thisDoorObj = networkObject.gameObject;
+                GameObject thisDoorObj = networkObject.gameObject;
 
 
-                Rigidbody addRigid = thisDoorObj.AddComponent<Rigidbody>();
+                Rigidbody doorRigidbody = thisDoorObj.AddComponent<Rigidbody>();
                 var audio = thisDoorObj.AddComponent<AudioSource>();
 
                 audio.PlayOneShot(doorSlam[enemyRandom.Next(0, doorSlam.Length)]);
@@ -543,14 +542,14 @@ namespace NightTerror
                 audio.rolloffMode = AudioRolloffMode.Linear;
                 audio.volume = 3;
 
-                StartCoroutine(TurnOffC(addRigid, 0.12f));
-                addRigid.AddForce(force, ForceMode.Impulse);
+                StartCoroutine(TurnOffCollisions(doorRigidbody, 0.12f));
+                doorRigidbody.AddForce(force, ForceMode.Impulse);
 
 
             }
         }
 
-        IEnumerator TurnOffC(Rigidbody rigidbody, float time)
+        IEnumerator TurnOffCollisions(Rigidbody rigidbody, float time)
         {
 
 
