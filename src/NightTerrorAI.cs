@@ -59,7 +59,7 @@ namespace NightTerror
 
         #region private vars
         private float countDuration; // Counting timer until the monster finds you
-        private float manifestTimer = 0;
+        private float fleeTimer = 0;
         private bool isInDollForm = true;
         private bool isCounting = false;
         private float foundPlayerTimer = 5; // Time before starting the chase after finding the player
@@ -79,7 +79,7 @@ namespace NightTerror
         private float randomRoamTimer = 0;
         private float yapCooldown = 0;
 
-        private Quaternion currentRot;
+        private Quaternion dollRotation;
 
         private float chompCooldown = 0;
 
@@ -97,7 +97,7 @@ namespace NightTerror
         public AISearchRoutine seeking;
         private Coroutine FoundPhase;
         private PlayerControllerB previousTarget;
-        private Vector3 currentPos;
+        private Vector3 dollPosition;
 
         public override void Start()
         {
@@ -151,8 +151,8 @@ namespace NightTerror
                 {
                     if (base.IsOwner)
                     {
-                        manifestTimer += Time.deltaTime;
-                        if (manifestTimer > 4)
+                        fleeTimer += Time.deltaTime;
+                        if (fleeTimer > 4)
                         {
                             Plugin.Logger.LogInfo("Target has fled!");
                             targetHasFled = true;
@@ -162,8 +162,8 @@ namespace NightTerror
 
                 if (currentBehaviourStateIndex == (int)State.Hunt && targetPlayer != null && !targetPlayer.isPlayerControlled && !targetHasFled && base.IsOwner)
                 {
-                    manifestTimer += Time.deltaTime;
-                    if (manifestTimer > 4)
+                    fleeTimer += Time.deltaTime;
+                    if (fleeTimer > 4)
                     {
                         Plugin.Logger.LogInfo("Target has died/dc'd!");
                         targetHasFled = true;
@@ -475,7 +475,7 @@ namespace NightTerror
                         targetPlayer = null;
                         hasSummonedMonster = false;
                         targetHasFled = false;
-                        manifestTimer = 0;
+                        fleeTimer = 0;
                         isSeeking = false;
                         isFoundPhaseStarted = false;
                         creatureAnimator.SetBool("isSummoning", false);
@@ -584,7 +584,7 @@ namespace NightTerror
          
 
       
-            this.currentPos = dollPos;
+            this.dollPosition = dollPos;
 
              
             if (FakeDoll != null)
@@ -639,13 +639,13 @@ namespace NightTerror
         [ClientRpc]
         private void AfterChaseCleanUpClientRpc()
         {
-            agent.Warp(this.currentPos);
+            agent.Warp(this.dollPosition);
 
-            this.transform.position = currentPos;
+            this.transform.position = dollPosition;
 
-            this.serverPosition = currentPos;
+            this.serverPosition = dollPosition;
 
-            Plugin.Logger.LogDebug($" Warped: {currentPos}, transform.pos {this.transform.position}, server pos: {this.serverPosition}");
+            Plugin.Logger.LogDebug($" Warped: {dollPosition}, transform.pos {this.transform.position}, server pos: {this.serverPosition}");
 
             hasRoared = false;
             previousTarget = null;
@@ -839,17 +839,17 @@ namespace NightTerror
             yield return new WaitForSeconds(foundPlayerTimer);
             Plugin.Logger.LogDebug("Commencing chase.");
 
-            currentPos = this.transform.position;
-            currentRot = this.transform.rotation;
+            dollPosition = this.transform.position;
+            dollRotation = this.transform.rotation;
 
             if (base.IsOwner)
             {
-                Transform farthestNode = base.ChooseFarthestNodeFromPosition(currentPos, true);
+                Transform farthestNode = base.ChooseFarthestNodeFromPosition(dollPosition, true);
                 Vector3 spawnMonsterPos = farthestNode.position;
 
                 if (targetPlayer != null)
                 {
-                    BeginChaseServerRpc((int)targetPlayer.playerClientId, currentPos, currentRot, spawnMonsterPos);
+                    BeginChaseServerRpc((int)targetPlayer.playerClientId, dollPosition, dollRotation, spawnMonsterPos);
 
                     ChangeOwnershipOfEnemy(targetPlayer.actualClientId);
 
