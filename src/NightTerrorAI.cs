@@ -17,7 +17,7 @@ namespace NightTerror
 {
     public class NightTerrorAI : EnemyAI
     {
-        #region stuff
+        #region references
         public GameObject dollPrefab;
 
 
@@ -412,7 +412,7 @@ namespace NightTerror
                         hasRoared = true;
 
                         SetMonsterVisibleServerRpc(5f); 
-                        playDistantRoarServerRpc();
+                        PlayDistantRoarServerRpc();
                     }
                     agent.speed = chaseSpeed;
 
@@ -864,7 +864,7 @@ namespace NightTerror
         }
 
         [ServerRpc(RequireOwnership = false)]
-        private void playDistantRoarServerRpc()
+        private void PlayDistantRoarServerRpc()
         {
             PlayDistantRoarClientRpc();
         }
